@@ -1,3 +1,9 @@
+#region Using Directives
+
+using Calvirio.Api.DB;
+
+#endregion
+
 namespace Calvirio.Api
 {
 
@@ -25,7 +31,7 @@ namespace Calvirio.Api
 
         public ArrayOfTinyIntDataTable SetItem(byte itemValue)
         {
-            return (ArrayOfTinyIntDataTable)SetField(FN_ITEMID, (byte?)itemValue);
+            return (ArrayOfTinyIntDataTable)SetField(FN_ITEMID, (long?)itemValue);
         }
 
         /// <summary>
