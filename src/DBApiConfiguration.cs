@@ -17,7 +17,7 @@ namespace Calvirio.Api
         /// <summary>
         /// The settings file's name, beside the running program.
         /// </summary>
-        public const string FILE_NAME = "DBApiConfiguration.xml";
+        private const string FILE_NAME = "DBApiConfiguration.xml";
 
         private static readonly object instanceLock = new object();
         private static DBApiConfiguration instance;

@@ -68,9 +68,11 @@ namespace Calvirio.Stubs.SqlServer
             {
                 try
                 {
+                    // A pooled connection's reuse: its transaction and options end.
                     if (0 != (status & RESET_CONNECTION))
                     {
                         Rollback();
+                        formatOnly = false;
                     }
                     switch (type)
                     {
