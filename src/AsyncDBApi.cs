@@ -166,7 +166,8 @@ namespace Calvirio.Api
                 }
                 catch (Exception ex)
                 {
-                    // Must not allow exceptions to propagate to the caller.
+                    // Must not allow exceptions to propagate to the caller; the call counts as failed.
+                    apiReturnCode = ReturnCode.SystemError;
                     log.ErrorFormat("Unhandled Exception from API, message: {0}{1}stack trace ...{1}{2}", ex.Message, Environment.NewLine, ex.StackTrace);
                 }
             }
@@ -192,8 +193,7 @@ namespace Calvirio.Api
                 // Decrement the callback signal.
                 lock (callBackCountDownLock)
                 {
-                    // A call that threw keeps Success in apiReturnCode, so it never affects the
-                    // combined result.
+                    // A call that threw reports SystemError.
                     if (ReturnCode.Success != apiReturnCode)
                     {
                         log.WarnFormat("Unsuccessful API call: {0}", errorMessage);
@@ -224,8 +224,12 @@ namespace Calvirio.Api
             asyncCallbackHandler = new AsyncCallback(AysncDBApiCallback);
             // Fire the caller
             ExecuteAsynchronousCaller();
-            // Wait for completion.
-            countDownCompleteSignal.WaitOne(new TimeSpan(0, 5, 0));
+            // Wait for completion. Calls still running after five minutes make it a system error.
+            if (!countDownCompleteSignal.WaitOne(new TimeSpan(0, 5, 0)))
+            {
+                APIReturnCode = ReturnCode.SystemError;
+                return;
+            }
             // Set the API Return Code to the absolute, 'worst' return code from the async API calls.
             APIReturnCode = absoluteReturnCode;
         }

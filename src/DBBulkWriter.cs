@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -20,11 +21,11 @@ namespace Calvirio.Api
         private static log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
-        /// The schema of each type is built once and then cloned for every writer. The plain
-        /// Dictionaries depend on cacheLockObj for every write.
+        /// The schema of each type is built once and then cloned for every writer. The
+        /// dictionaries may be read without a lock; cacheLockObj keeps each type from being built twice.
         /// </summary>
-        private static Dictionary<Type, DataTable> cachedDataTables = new Dictionary<Type, DataTable>();
-        private static Dictionary<Type, Dictionary<string, string>> columnsNamesCache = new Dictionary<Type, Dictionary<string, string>>();
+        private static ConcurrentDictionary<Type, DataTable> cachedDataTables = new ConcurrentDictionary<Type, DataTable>();
+        private static ConcurrentDictionary<Type, Dictionary<string, string>> columnsNamesCache = new ConcurrentDictionary<Type, Dictionary<string, string>>();
         private static object cacheLockObj = new object();
 
         protected DBApiConfiguration.Configuration.ApiSettingsCollection.ApiSetting apiSettings;
@@ -127,8 +128,8 @@ namespace Calvirio.Api
         private void PopulateDataTableFromCache(Type t)
         {
             DataTable cachedTable;
-            // This read takes no lock. The second check, made under the lock, keeps each type from
-            // being added twice.
+            // This read takes no lock, which the concurrent dictionary allows. The second check, made
+            // under the lock, keeps each type from being added twice.
             if (!cachedDataTables.TryGetValue(t, out cachedTable))
             {
                 //this is slightly inefficient in a race condition, but is thread safe
@@ -139,8 +140,8 @@ namespace Calvirio.Api
                         cachedTable = CreateDataTableFromType(t, out _columnNames);
                         //remeber that columnNames are in a different map to avoid infecting getDataTableFromType signature
                         //adding the dictonary to the cache here avoids having the fake double lock above
-                        columnsNamesCache.Add(t, _columnNames);
-                        cachedDataTables.Add(t, cachedTable);
+                        columnsNamesCache.TryAdd(t, _columnNames);
+                        cachedDataTables.TryAdd(t, cachedTable);
                     }
                 }
             }
@@ -157,7 +158,7 @@ namespace Calvirio.Api
                     if (!columnsNamesCache.TryGetValue(t, out _columnNames))
                     {
                         _columnNames = GetColumnNamesForType(t);
-                        columnsNamesCache.Add(t, _columnNames);
+                        columnsNamesCache.TryAdd(t, _columnNames);
                     }
                 }
             }
@@ -195,6 +196,11 @@ namespace Calvirio.Api
         /// </param>
         public void AddColumn(string name, Type type)
         {
+            // Once the bulk copier has its mappings, a new column needs its own or it is left out.
+            if (null != _sqlBulkCopier && !_dataTable.Columns.Contains(name))
+            {
+                _sqlBulkCopier.ColumnMappings.Add(name, name);
+            }
             AddDataTableColumn(name, type);
         }
 
@@ -305,6 +311,7 @@ namespace Calvirio.Api
             }
             catch (Exception e)
             {
+                CloseDBResources();
                 throw new ApplicationException("Unable to initialise SqlBulkCopy", e);
             }
         }
@@ -325,10 +332,12 @@ namespace Calvirio.Api
             // state.
             _dataTable.AcceptChanges();
 
-            // Returns early when there are no rows, so no connection is opened at all.
+            // Returns early when there are no rows. No connection is opened, and one that AddColumn
+            // opened is closed.
             if (_dataTable.Rows.Count == 0)
             {
                 log.Info("No data to insert");
+                CloseDBResources();
                 return;
             }
             if (_sqlBulkCopier == null)

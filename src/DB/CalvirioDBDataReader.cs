@@ -382,9 +382,9 @@ namespace Calvirio.Api.DB
 				bufLength = Math.Min((int)DataReader.GetSqlBytes(colIndex).Length, bufLength);
 				if(null == refValue)
 				{
-					// A new array is created only when none is supplied. A supplied array has to
-					// hold bufIndex plus the copied length.
-					refValue = new byte[bufLength];
+					// A new array is created only when none is supplied, with room for bufIndex plus
+					// the copied length. A supplied array has to hold both.
+					refValue = new byte[bufIndex + bufLength];
 				}
 				DataReader.GetBytes(colIndex, dataIndex, refValue, bufIndex, bufLength);
 				return true;

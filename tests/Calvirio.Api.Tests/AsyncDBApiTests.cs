@@ -76,11 +76,11 @@ namespace Calvirio.Api.Tests
         }
 
         [Fact]
-        public void ACallThatThrowsLeavesSuccess()
+        public void ACallThatThrowsIsSystemError()
         {
             CallsApi api = new CallsApi(2, () => { throw new InvalidOperationException(); }, () => ReturnCode.Success);
 
-            Assert.Equal(ReturnCode.Success, api.Run());
+            Assert.Equal(ReturnCode.SystemError, api.Run());
         }
 
         [Fact]

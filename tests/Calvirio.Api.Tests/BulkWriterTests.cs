@@ -34,17 +34,34 @@ namespace Calvirio.Api.Tests
         [Fact]
         public void AddColumnMapsADataColumnToADestinationColumnOfAnotherName()
         {
-            server.Execute("CREATE TABLE Mapped (Id bigint NOT NULL PRIMARY KEY, Comment nvarchar(20) NULL)");
+            server.Execute("CREATE TABLE Mapped (Id bigint NOT NULL PRIMARY KEY, Comment nvarchar(20) NULL, Desk nvarchar(20) NULL)");
             NamedTableWriter writer = new NamedTableWriter("Mapped", null, null, 5, 6);
+            writer.AddColumn("Note", "Comment", typeof(string));
+            writer.AddColumn("Desk", typeof(string));
+
+            Assert.Equal(ReturnCode.Success, writer.Write());
+            Assert.Equal(new[] { "note 5 desk 5", "note 6 desk 6" }, server.Read("SELECT Comment, Desk FROM Mapped", reader =>
+            {
+                string comment = null;
+                string desk = null;
+                reader.ReadColumnString(ref comment, 0);
+                reader.ReadColumnString(ref desk, 1);
+                return comment + " " + desk;
+            }));
+        }
+
+        [Fact]
+        public void PersistingNoRowsClosesTheConnectionThatAddColumnOpened()
+        {
+            PoolOfOneWriter writer = new PoolOfOneWriter();
             writer.AddColumn("Note", "Comment", typeof(string));
 
             Assert.Equal(ReturnCode.Success, writer.Write());
-            Assert.Equal(new[] { "note 5", "note 6" }, server.Read("SELECT Comment FROM Mapped", reader =>
+            using (SqlConnection connection = new SqlConnection(DBApiConfiguration.GetInstance()[typeof(PoolOfOneWriter).FullName].DBConnection.ConnectionString))
             {
-                string comment = null;
-                reader.ReadColumnString(ref comment, 0);
-                return comment;
-            }));
+                connection.Open();
+            }
+            GC.KeepAlive(writer);
         }
 
         [Fact]

@@ -166,9 +166,12 @@ namespace Calvirio.Api.Tests
             {
                 DataRow row = CreateNewDataRow();
                 row["Id"] = id;
-                if (row.Table.Columns.Contains("Note"))
+                foreach (DataColumn column in row.Table.Columns)
                 {
-                    row["Note"] = "note " + id;
+                    if (typeof(string) == column.DataType)
+                    {
+                        row[column] = column.ColumnName.ToLowerInvariant() + " " + id;
+                    }
                 }
                 AddDataRow(row);
             }
@@ -178,6 +181,17 @@ namespace Calvirio.Api.Tests
         {
             RetryChecks++;
             return base.IsRetryException(e);
+        }
+    }
+
+    /// <summary>
+    /// A writer whose connection pool holds a single connection.
+    /// </summary>
+    public class PoolOfOneWriter : NamedTableWriter
+    {
+        public PoolOfOneWriter(params long[] ids)
+            : base("Mapped", null, null, ids)
+        {
         }
     }
 
