@@ -1,6 +1,9 @@
 #region Using Directives
 
+using System.Collections.Generic;
+using System.Data;
 using Calvirio.Api.DB;
+using Microsoft.SqlServer.Server;
 
 #endregion
 
@@ -13,14 +16,14 @@ namespace Calvirio.Api
         /// Single column "ItemId" declared as BigInt although items are bytes; every byte value
         /// 0-255 fits, and the procedure's table type must match this one-column shape.
         /// </summary>
-        new public static readonly global::Microsoft.SqlServer.Server.SqlMetaData[] TableDefinition = new global::Microsoft.SqlServer.Server.SqlMetaData[] { 
-         new global::Microsoft.SqlServer.Server.SqlMetaData("ItemId", global::System.Data.SqlDbType.BigInt)
+        public static readonly SqlMetaData[] TableDefinition = new SqlMetaData[] { 
+         new SqlMetaData(FN_ITEMID, SqlDbType.BigInt)
             };
 
         public const string FN_ITEMID = "ItemId";
 
         protected ArrayOfTinyIntDataTable()
-            : base(ArrayOfTinyIntDataTable.TableDefinition)
+            : base(TableDefinition)
         {
         }
 
@@ -46,7 +49,7 @@ namespace Calvirio.Api
         /// A null collection adds nothing and still returns this table; duplicates are kept as
         /// separate rows.
         /// </summary>
-        public ArrayOfTinyIntDataTable AddNewRecords(global::System.Collections.Generic.ICollection<byte> records)
+        public ArrayOfTinyIntDataTable AddNewRecords(ICollection<byte> records)
         {
             if (records != null)
             {
