@@ -345,12 +345,10 @@ namespace Calvirio.Api
                 InitialiseSqlBulkCopy();
             }
 
-            int count = default(int);
-
             bool retry = true;
             // At most maxAttempts tries. The loop stops as soon as an attempt does not request a
             // retry.
-            for (count = 0; retry && count < maxAttempts; count++)
+            for (int count = 0; retry && count < maxAttempts; count++)
             {
                 try
                 {
@@ -587,9 +585,9 @@ namespace Calvirio.Api
         /// </returns>
         protected string GetColumnName(string propertyName)
         {
-            string columnName = "";
+            string columnName;
             // Falls back to the member name itself, so a missing attribute is only logged.
-            if (!(_columnNames.TryGetValue(propertyName, out columnName)))
+            if (!_columnNames.TryGetValue(propertyName, out columnName))
             {
                 log.WarnFormat("_columnNames not populated with a property called {0}", propertyName);
                 return propertyName;
@@ -680,7 +678,7 @@ namespace Calvirio.Api
         /// Constructor
         /// </summary>
         /// <param name="destinationTableName"></param>
-        public DBDataTableAttribute(string destinationTableName) : base()
+        public DBDataTableAttribute(string destinationTableName)
         {
             _destinationTableName = destinationTableName;
         }
