@@ -355,7 +355,7 @@ namespace Calvirio.Api.DB
             if (!DataReader.IsDBNull(index))
             {
                 // Only 1 maps to true; 2 to 255 read as false.
-                refValue = DataReader.GetByte(index) == 1 ? true : false;
+                refValue = DataReader.GetByte(index) == 1;
                 return true;
             }
             else

@@ -41,9 +41,8 @@ namespace Calvirio.Api.DB
 		{
             // Every Set call writes to the newest record, so AddNewRecord must come before any Set
             // on a new row.
-            SqlDataRecord dataRecord = new SqlDataRecord(tableDefinition);
+            dataRecord = new SqlDataRecord(tableDefinition);
             list.Add(dataRecord);
-            this.dataRecord = dataRecord;
             return this;
 		}
 
